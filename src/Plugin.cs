@@ -593,6 +593,7 @@ namespace TrollPack
 
         private IEnumerator HeartbeatRoutine(float dur)
         {
+            EnsureTextures();
             AudioClip clip = SoundGen.Heartbeat();
             float end = Now + dur;
             heartStart = Now;
