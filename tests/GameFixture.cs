@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using TrollPack;
@@ -39,6 +40,31 @@ public sealed class GameFixture
         return Take();
     }
 
+    /// <summary>Starts the example anew in a folder of its own, with that settings file if any, as
+    /// a user would; returns what the commands printed.</summary>
+    public static string RunExample(string commands, string config = null)
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        if (config != null)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, ConfigPath), config);
+        }
+        var start = new ProcessStartInfo("dotnet", "\"" + typeof(Host).Assembly.Location + "\"")
+        {
+            WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true
+        };
+        using (Process p = Process.Start(start))
+        {
+            p.StandardInput.Write(commands);
+            p.StandardInput.Close();
+            string printed = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            Directory.Delete(dir, true);
+            return printed;
+        }
+    }
+
     /// <summary>A quiet game: menu closed at 8 s on "Everyone else", out of any room, no effect
     /// running, raw input 0, settings at their defaults, flashlight on, energy 40.</summary>
     public void Fresh()
@@ -56,10 +82,10 @@ public sealed class GameFixture
 
     public static int Count(string text, string part) { return Regex.Matches(text, Regex.Escape(part)).Count; }
 
-    /// <summary>The alpha of the texture of that size drawn in a look, or -1 if none.</summary>
-    public static float Alpha(string look, string size)
+    /// <summary>The alpha of the texture drawn in a look whose line starts so, or -1 if none.</summary>
+    public static float Alpha(string look, string start)
     {
-        Match m = Regex.Match(look, "texture " + size + @" at .* color \(.*, ([\d.]+)\)");
+        Match m = Regex.Match(look, Regex.Escape(start) + @"([\d.]+)\)");
         return m.Success ? float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : -1f;
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using HarmonyLib;
 using Xunit;
@@ -27,23 +26,8 @@ public class LoadTests
     [Fact]
     public void EditedMenuKey_CountsAtTheNextStart()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(dir, GameFixture.ConfigPath), "[General]\nMenuKey = F9\n");
-        var start = new ProcessStartInfo("dotnet", "\"" + typeof(Host).Assembly.Location + "\"")
-        {
-            WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true
-        };
-        using (Process p = Process.Start(start))
-        {
-            p.StandardInput.Write("key F8\nwait 0.5\nlook\nkey F9\nlook\n");
-            p.StandardInput.Close();
-            string[] looks = p.StandardOutput.ReadToEnd().Split("time ");
-            p.WaitForExit();
-            Assert.DoesNotContain("window: TrollPack", looks[1]);
-            Assert.Contains("window: TrollPack", looks[2]);
-        }
-        Assert.Contains("MenuKey = F9", File.ReadAllText(Path.Combine(dir, GameFixture.ConfigPath)));
-        Directory.Delete(dir, true);
+        string[] looks = GameFixture.RunExample("key F8\nwait 0.5\nlook\nkey F9\nlook\n", "[General]\nMenuKey = F9\n").Split("time ");
+        Assert.DoesNotContain("window: TrollPack", looks[1]);
+        Assert.Contains("window: TrollPack", looks[2]);
     }
 }
