@@ -71,7 +71,8 @@ public sealed class Host
                     PhotonNetwork.Receive(new EventData { Code = code, CustomData = payload });
                     break;
                 case "wait":
-                    for (int i = 1; i < Math.Round(Number(w[1]) * 60f); i++) Engine.RunFrame();
+                    double frames = Math.Round(Number(w[1]) * 60f);
+                    for (int i = 1; i < frames; i++) Engine.RunFrame();
                     break;
                 case "look": Look(); break;
                 default: Console.WriteLine(Usage); break;

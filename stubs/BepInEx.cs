@@ -18,9 +18,8 @@ namespace BepInEx
     {
         public string GUID { get; private set; }
         public string Name { get; private set; }
-        public string Version { get; private set; }
 
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
