@@ -127,7 +127,7 @@ public sealed class Host
         Console.WriteLine("flashlight " + (flashlight.enabled ? "on" : "off"));
         Console.WriteLine(string.Format(c, "EnergyCurrent {0:0.##}", PlayerController.instance.EnergyCurrent));
         Console.WriteLine(string.Format(c, "input move {0:0.##} {1:0.##}, mouse {2:0.##} {3:0.##}",
-            input.GetMovementX(), input.GetMovementY(), input.GetMouseX(), input.GetMouseY()));
+            input.GetMovementX() + 0f, input.GetMovementY() + 0f, input.GetMouseX() + 0f, input.GetMouseY() + 0f)); // + 0f: -0 prints as 0
         foreach (var kv in avatars)
         {
             Component body = kv.Value.transform;
