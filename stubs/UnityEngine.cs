@@ -250,9 +250,7 @@ namespace UnityEngine
         internal static void Send(Component c, string message)
         {
             MethodInfo m = c.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (m == null) return;
-            try { m.Invoke(c, null); }
-            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            if (m != null) m.Invoke(c, null);
         }
 
         internal static void Record(string format, params object[] args)

@@ -28,7 +28,8 @@ public class EffectTests
     [Fact]
     public void ShakeGlitchAndZoom_AskTheGame()
     {
-        Assert.Equal(8, GameFixture.Count(game.Run("event 175 1 2000", "wait 3"), "game: CameraShake.Shake(4, 0.35)"));
+        string shakes = game.Run("key F8", "click Me (test)", "slide 2", "click Camera shake", "key Escape", "wait 3");
+        Assert.Equal(8, GameFixture.Count(shakes, "game: CameraShake.Shake(4, 0.35)"));
         Assert.Equal(3, GameFixture.Count(game.Run("event 175 3 2000", "wait 3"), "game: CameraGlitch.PlayShort()"));
         Assert.Contains("game: CameraZoom.OverrideZoomSet(35, 5, 0.3, 1.5, operation.trollpack, 0)", game.Run("event 175 4 5000"));
     }
@@ -142,7 +143,7 @@ public class EffectTests
     public void LeftBehind_HidesAndMutesOthersForAtLeast15s_ThenShowsThemAsBefore()
     {
         game.Run("join Bob Ann");
-        GameObject.FindObjectsOfType(typeof(Light)).Cast<Light>().First(l => l.gameObject.transform.parent != null && l.name == "Body").enabled = false;
+        GameObject.FindObjectsOfType(typeof(Light)).Cast<Light>().First(l => l.name == "Body").enabled = false;
         string run = game.Run("event 175 21 2000", "look");
         Assert.Contains("Bob: renderers hidden, lights hidden", run);
         Assert.Contains("Ann: renderers hidden, lights hidden", run);

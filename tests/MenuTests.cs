@@ -49,9 +49,9 @@ public class MenuTests
     [Fact]
     public void Send_RunsOnMe_NeedsARoomForOthers_AndRaisesEvent175()
     {
-        string run = game.Run("key F8", "click Me (test)", "click Camera shake", "look");
-        Assert.Contains("game: CameraShake.Shake(4, 0.35)", run);
-        Assert.Contains("label: Ran Camera shake on yourself.", run);
+        string run = game.Run("key F8", "click Me (test)", "click Slow zoom *", "look");
+        Assert.Contains("game: CameraZoom.OverrideZoomSet(35, 8, 0.3, 1.5, operation.trollpack, 0)", run);
+        Assert.Contains("label: Ran Slow zoom on yourself.", run);
         run = game.Run("wait 1.5", "click Everyone else", "click Camera glitch", "look");
         Assert.Contains("label: Not in a room. Pick 'Me (test)' to try effects solo.", run);
         Assert.DoesNotContain("network:", run);
