@@ -47,10 +47,10 @@ public class EffectTests
     {
         game.Run("move 1 0.5", "mouse 0.2 0.1");
         Assert.Matches(@"input move 1 0.5, mouse (0.55|-0.15) 0.1", game.Run("event 175 5 2000", "look"));
-        Assert.Contains("input move -1 -0.5, mouse -0.2 -0.1", game.Run("wait 2", "event 175 8 2000", "look"));
-        Assert.Contains("input move 1 0.5, mouse 0.2 0.1", game.Run("wait 2", "look"));
+        // Movement and look both negated is the load test's read through the patch.
         Plugin.InvertLookToo.Value = false;
-        Assert.Contains("input move -1 -0.5, mouse 0.2 0.1", game.Run("event 175 8 2000", "look"));
+        Assert.Contains("input move -1 -0.5, mouse 0.2 0.1", game.Run("wait 2", "event 175 8 2000", "look"));
+        Assert.Contains("input move 1 0.5, mouse 0.2 0.1", game.Run("wait 2", "look"));
 
         game.Run("wait 2", "event 175 9 3000");
         List<float> reads = EachFrame(3f, () => InputManager.instance.GetMovementX());
