@@ -97,6 +97,8 @@ namespace TrollPack
         readonly List<UnityEngine.Object> isoAvatars = new List<UnityEngine.Object>();
 
         Texture2D eyesTex, vignetteTex;
+        // A repeat stops the old routine before it destroys its clip, so the next run destroys it.
+        AudioClip thudClip, ringClip, heartClip;
         readonly List<EyeSprite> hals = new List<EyeSprite>();
         float heartStart = -1000f, heartEnd = -1000f, heartBeat = -1000f;
         class EyeSprite { public int Kind; public float Start, Life, Seed; public Rect Norm; }
@@ -472,7 +474,8 @@ namespace TrollPack
         {
             Reflect.Call(Reflect.StaticField("CameraGlitch", "Instance"), "PlayShortHurt", false);
             Reflect.Call(GetShake(), "Shake", 9f, 0.6f);
-            AudioClip thud = SoundGen.Thud();
+            if (thudClip != null) Destroy(thudClip);
+            AudioClip thud = thudClip = SoundGen.Thud();
             Play2D(thud, 1f);
             yield return new WaitForSecondsRealtime(2f);
             Destroy(thud);
@@ -480,7 +483,8 @@ namespace TrollPack
 
         private IEnumerator FlashSoundRoutine()
         {
-            AudioClip ring = SoundGen.Ringing();
+            if (ringClip != null) Destroy(ringClip);
+            AudioClip ring = ringClip = SoundGen.Ringing();
             Play2D(ring, 0.6f);
             yield return new WaitForSecondsRealtime(5f);
             Destroy(ring);
@@ -594,7 +598,8 @@ namespace TrollPack
         private IEnumerator HeartbeatRoutine(float dur)
         {
             EnsureTextures();
-            AudioClip clip = SoundGen.Heartbeat();
+            if (heartClip != null) Destroy(heartClip);
+            AudioClip clip = heartClip = SoundGen.Heartbeat();
             float end = Now + dur;
             heartStart = Now;
             heartEnd = end;
@@ -690,7 +695,7 @@ namespace TrollPack
             src.volume = Mathf.Clamp01(volume * SoundVolume.Value);
             src.Play();
             // The source object outlives the clip by half a second. The clip itself is destroyed
-            // by the routine that made it.
+            // by the routine that made it, or by the next run when a repeat stopped that routine.
             Destroy(go, clip.length + 0.5f);
         }
 
