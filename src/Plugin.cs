@@ -99,7 +99,7 @@ namespace TrollPack
         Texture2D eyesTex, vignetteTex;
         // A repeat stops the old routine before it destroys its clip, so the next run destroys it.
         AudioClip thudClip, ringClip, heartClip;
-        readonly List<EyeSprite> hals = new List<EyeSprite>();
+        readonly List<EyeSprite> eyeSprites = new List<EyeSprite>();
         float heartStart = -1000f, heartEnd = -1000f, heartBeat = -1000f;
         class EyeSprite { public int Kind; public float Start, Life, Seed; public Rect Norm; }
 
@@ -579,15 +579,15 @@ namespace TrollPack
                     // The texture is 128x48, about 2.67:1. Width is scaled by screen height over
                     // width so the eyes keep that shape on any aspect ratio.
                     float w = h * 2.67f * Screen.height / Screen.width;
-                    EyeSprite hal = new EyeSprite();
-                    hal.Kind = 1;
-                    hal.Start = Now;
-                    hal.Life = UnityEngine.Random.Range(0.8f, 2.2f);
-                    hal.Seed = UnityEngine.Random.Range(0f, 100f);
+                    EyeSprite sprite = new EyeSprite();
+                    sprite.Kind = 1;
+                    sprite.Start = Now;
+                    sprite.Life = UnityEngine.Random.Range(0.8f, 2.2f);
+                    sprite.Seed = UnityEngine.Random.Range(0f, 100f);
                     // Position is stored as a fraction of the screen, so sprites follow resolution
                     // changes while drawn.
-                    hal.Norm = new Rect(UnityEngine.Random.Range(0.08f, 0.8f), UnityEngine.Random.Range(0.22f, 0.6f), w, h);
-                    hals.Add(hal);
+                    sprite.Norm = new Rect(UnityEngine.Random.Range(0.08f, 0.8f), UnityEngine.Random.Range(0.22f, 0.6f), w, h);
+                    eyeSprites.Add(sprite);
                 }
                 // Spreads the waves over the duration. For dur 8 with 3 waves that is Max(0.4,
                 // 2.67 - 1) = 1.67 s, plus the random lead-in above.
@@ -842,17 +842,17 @@ namespace TrollPack
             Color prev = GUI.color;
 
             // Iterates backwards so RemoveAt does not skip entries.
-            for (int i = hals.Count - 1; i >= 0; i--)
+            for (int i = eyeSprites.Count - 1; i >= 0; i--)
             {
-                EyeSprite hal = hals[i];
-                float age = now - hal.Start;
-                if (age >= hal.Life) { hals.RemoveAt(i); continue; }
-                float fade = Mathf.Min(Mathf.Clamp01(age / 0.15f), Mathf.Clamp01((hal.Life - age) / 0.25f));
+                EyeSprite sprite = eyeSprites[i];
+                float age = now - sprite.Start;
+                if (age >= sprite.Life) { eyeSprites.RemoveAt(i); continue; }
+                float fade = Mathf.Min(Mathf.Clamp01(age / 0.15f), Mathf.Clamp01((sprite.Life - age) / 0.25f));
                 if (eyesTex == null) continue;
                 // Perlin noise dims a sprite to 20% at moments, making the eyes flicker.
-                fade *= Mathf.PerlinNoise(now * 6f, hal.Seed) > 0.2f ? 1f : 0.2f;
+                fade *= Mathf.PerlinNoise(now * 6f, sprite.Seed) > 0.2f ? 1f : 0.2f;
                 GUI.color = new Color(1f, 1f, 1f, fade);
-                GUI.DrawTexture(new Rect(hal.Norm.x * Screen.width, hal.Norm.y * Screen.height, hal.Norm.width * Screen.width, hal.Norm.height * Screen.height), eyesTex);
+                GUI.DrawTexture(new Rect(sprite.Norm.x * Screen.width, sprite.Norm.y * Screen.height, sprite.Norm.width * Screen.width, sprite.Norm.height * Screen.height), eyesTex);
             }
 
             if (vignetteTex != null && now < heartEnd)
