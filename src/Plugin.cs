@@ -659,8 +659,7 @@ namespace TrollPack
                     float core = Mathf.Clamp01(1.2f - d);
                     core *= core;
                     float rim = Mathf.Clamp01(1f - d * 2f);
-                    Color c = new Color(1f, Mathf.Lerp(0.15f, 0.95f, rim), Mathf.Lerp(0.05f, 0.8f, rim), core);
-                    px[y * w + x] = c;
+                    px[y * w + x] = new Color(1f, Mathf.Lerp(0.15f, 0.95f, rim), Mathf.Lerp(0.05f, 0.8f, rim), core);
                 }
             }
             return NewTex(w, h, px);
